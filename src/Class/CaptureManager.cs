@@ -1,0 +1,117 @@
+using appFenravexSealCheck.Models;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace appFenravexSealCheck.Class
+{
+    class CaptureManager
+    {
+        const string URL = "https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php";
+
+        private HttpClient GetCliente()
+        {
+            HttpClient client = new HttpClient();
+            client.DefaultRequestHeaders.Add("Accept", "application/json");
+            client.DefaultRequestHeaders.Add("Connection", "Keep-Alive");
+            client.DefaultRequestHeaders.Add("Keep-Alive", "timeout=600");
+
+            return client;
+        }
+
+        public async Task<string> VerificaConexionServer()
+        {
+            var client = GetCliente();
+            int Contador = 0;
+
+            try
+            {
+                while (Contador <= 3)
+                {
+                    Contador++;
+                    var response = await client.GetAsync("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=0");
+                    if (response.IsSuccessStatusCode)
+                    {
+                        Contador = 4;
+                        return await response.Content.ReadAsStringAsync();
+                    }
+                }
+                return "ERROR";
+            }
+            catch (Exception ex)
+            {
+                return "ERROR";
+            }
+
+        }
+
+        public async Task<IEnumerable<Capture>> GetSelloInfo(string CodSello, User actualUser)
+        {
+
+            try
+            {
+
+                MultipartFormDataContent form = new MultipartFormDataContent
+                {
+                    { new StringContent("2"), "op" },
+                    { new StringContent(actualUser.Id.ToString()), "i" },
+                    { new StringContent(actualUser.Idsupervisor.ToString()), "ic" },
+                    { new StringContent(CodSello), "p" },
+                    { new StringContent(actualUser.DescLocation.ToString()), "a" },
+                    { new StringContent(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")), "d" },
+                    { new StringContent(actualUser.Location.ToString()), "l" }
+                };
+
+                if (!(actualUser.Remarks == null))
+                {
+                    form.Add(new StringContent(actualUser.Remarks.ToString()), "u");
+                }
+                else
+                {
+                    form.Add(new StringContent(""), "u");
+                }
+
+                HttpClient client = new HttpClient();
+                string urlSite = URL;
+                var response = await client.PostAsync(urlSite, form);
+                if (response.IsSuccessStatusCode)
+                {
+                    return JsonConvert.DeserializeObject<IEnumerable<Capture>>(await response.Content.ReadAsStringAsync());
+                }
+                return Enumerable.Empty<Capture>();
+
+            }
+            catch (Exception ex)
+            {
+                string sms = "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar más luego";
+                return Enumerable.Empty<Capture>();
+            }
+        }
+
+        public async Task<IEnumerable<Capture>> GetCapturaInfo(string CodSello, int CodCliente)
+        {
+            var client = GetCliente();
+            var response = await client.GetAsync("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=1" + "&cs=" + CodSello + "&cc=" + CodCliente.ToString());
+            if (response.IsSuccessStatusCode)
+            {
+                return JsonConvert.DeserializeObject<IEnumerable<Capture>>(await response.Content.ReadAsStringAsync());
+            }
+            return Enumerable.Empty<Capture>();
+        }
+
+        public async Task<IEnumerable<Capture>> LoadCapturaInfo(Capture objCaptura)
+        {
+            var client = GetCliente();
+            var response = await client.GetAsync(URL);
+            if (response.IsSuccessStatusCode)
+            {
+                return JsonConvert.DeserializeObject<IEnumerable<Capture>>(await response.Content.ReadAsStringAsync());
+            }
+            return Enumerable.Empty<Capture>();
+        }
+
+    }
+}
