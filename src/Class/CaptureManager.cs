@@ -32,7 +32,7 @@ namespace appFenravexSealCheck.Class
                 while (Contador <= 3)
                 {
                     Contador++;
-                    var response = await client.GetAsync("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=0");
+                    var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=0"));
                     if (response.IsSuccessStatusCode)
                     {
                         Contador = 4;
@@ -75,7 +75,7 @@ namespace appFenravexSealCheck.Class
                 }
 
                 HttpClient client = new HttpClient();
-                string urlSite = URL;
+                string urlSite = Helpers.ServerSetting.Address(URL);
                 var response = await client.PostAsync(urlSite, form);
                 if (response.IsSuccessStatusCode)
                 {
@@ -94,7 +94,7 @@ namespace appFenravexSealCheck.Class
         public async Task<IEnumerable<Capture>> GetCapturaInfo(string CodSello, int CodCliente)
         {
             var client = GetCliente();
-            var response = await client.GetAsync("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=1" + "&cs=" + CodSello + "&cc=" + CodCliente.ToString());
+            var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=1" + "&cs=" + CodSello + "&cc=" + CodCliente.ToString()));
             if (response.IsSuccessStatusCode)
             {
                 return JsonConvert.DeserializeObject<IEnumerable<Capture>>(await response.Content.ReadAsStringAsync());
@@ -105,7 +105,7 @@ namespace appFenravexSealCheck.Class
         public async Task<IEnumerable<Capture>> LoadCapturaInfo(Capture objCaptura)
         {
             var client = GetCliente();
-            var response = await client.GetAsync(URL);
+            var response = await client.GetAsync(Helpers.ServerSetting.Address(URL));
             if (response.IsSuccessStatusCode)
             {
                 return JsonConvert.DeserializeObject<IEnumerable<Capture>>(await response.Content.ReadAsStringAsync());

@@ -31,7 +31,7 @@ namespace appFenravexSealCheck.Class
             {
                 while (Contador <= 3)
                 {
-                    var response = await client.GetAsync("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=0");
+                    var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=0"));
                     if (response.IsSuccessStatusCode)
                     {
                         Contador = 4;
@@ -52,7 +52,7 @@ namespace appFenravexSealCheck.Class
         {
 
             var client = GetCliente();
-            var response = await client.GetAsync("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=1");
+            var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=1"));
             if (response.IsSuccessStatusCode)
             {
                 return JsonConvert.DeserializeObject<IEnumerable<users>>(await response.Content.ReadAsStringAsync());
@@ -65,7 +65,7 @@ namespace appFenravexSealCheck.Class
             var client = GetCliente();
             try
             {
-                var response = await client.GetAsync("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=1" + "&e=" + Uri.EscapeDataString(email ?? "") + "&p=" + Uri.EscapeDataString(clave ?? ""));
+                var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=1" + "&e=" + Uri.EscapeDataString(email ?? "") + "&p=" + Uri.EscapeDataString(clave ?? "")));
                 if (response.IsSuccessStatusCode)
                 {
                     return JsonConvert.DeserializeObject<IList<users>>(await response.Content.ReadAsStringAsync());
@@ -83,7 +83,7 @@ namespace appFenravexSealCheck.Class
         {
             
             var client = GetCliente();
-            string URLGoTo = "https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=11" + "&i=" + IdUser.ToString() + "&l=" + location + "&f=" + fecha.ToString("yyyy-MM-dd HH:mm:ss");
+            string URLGoTo = Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=11" + "&i=" + IdUser.ToString() + "&l=" + location + "&f=" + fecha.ToString("yyyy-MM-dd HH:mm:ss"));
             var response = await client.GetAsync(URLGoTo);
             if (response.IsSuccessStatusCode)
             {
@@ -97,7 +97,7 @@ namespace appFenravexSealCheck.Class
         {
 
             var client = GetCliente();
-            string URLGoTo = "https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=12" + "&m=" + mail.ToString();
+            string URLGoTo = Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=12" + "&m=" + mail.ToString());
             var response = await client.GetAsync(URLGoTo);
             if (response.IsSuccessStatusCode)
             {

@@ -1,7 +1,7 @@
-using appFenravexSealCheck.DBContext;
-using appFenravexSealCheck.DBContext.Repositories;
 using appFenravexSealCheck.Helpers;
 using appFenravexSealCheck.Models;
+using Plugin.Media;
+using Plugin.Media.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -16,8 +16,27 @@ using ZXing.Net.Mobile.Forms;
 
 namespace appFenravexSealCheck.Views
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CapturaPage : ContentPage
     {
+        public User actualUser;
+        private String fotoSello, fotoUno, fotoDos, fotoTres;
+        private MediaFile imgF1, imgF2, imgF3;
+        private Boolean FlagFlashLight;
+        private CancellationTokenSource cancelTimer;
+
+        public CapturaPage(User user, String NumContenedor)
+        {
+            InitializeComponent();
+            actualUser = user;
+            // A given container number is fixed for the whole capture, as on the verification page.
+            if (NumContenedor != "")
+            {
+                txtContenedor.Text = NumContenedor;
+                txtContenedor.IsEnabled = false;
+            }
+        }
+
         private void IniciarScan()
         {
             MobileBarcodeScanningOptions options = new MobileBarcodeScanningOptions
@@ -356,6 +375,127 @@ namespace appFenravexSealCheck.Views
                         break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Takes a photo named after the code, asking again until one is taken. Slot 0 is the seal photo, shown in
+        /// imgCaptura with its path in lblRutaImagen; slots 1 to 3 are the extra photos.
+        /// </summary>
+        private async Task TomarFoto(string codeBar, int indexFoto = 0)
+        {
+            if (codeBar == "")
+            {
+                codeBar = actualUser.Id.ToString() + "_NP_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            }
+            if (!CrossMedia.Current.IsTakePhotoSupported)
+            {
+                await DisplayAlert("Error", "Su dispositivo no soporta tomar fotos", "Ok");
+                return;
+            }
+            var opciones = new StoreCameraMediaOptions { PhotoSize = PhotoSize.Small, Directory = "appFenravexMedia", Name = codeBar + ".jpg" };
+            MediaFile capturedImage;
+            while ((capturedImage = await CrossMedia.Current.TakePhotoAsync(opciones)) == null)
+            {
+                await DisplayAlert("Tome la foto", "Esta foto es necesaria para el ingreso manual.", "Ok");
+            }
+            switch (indexFoto)
+            {
+                case 0:
+                    fotoSello = capturedImage.Path;
+                    imgCaptura.Source = fotoSello;
+                    lblRutaImagen.Text = fotoSello;
+                    break;
+                case 1:
+                    imgF1 = capturedImage;
+                    fotoUno = capturedImage.Path;
+                    imgFoto1.Source = fotoUno;
+                    break;
+                case 2:
+                    imgF2 = capturedImage;
+                    fotoDos = capturedImage.Path;
+                    imgFoto2.Source = fotoDos;
+                    break;
+                case 3:
+                    imgF3 = capturedImage;
+                    fotoTres = capturedImage.Path;
+                    imgFoto3.Source = fotoTres;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// A second scan that also tries the code inverted, light on dark.
+        /// </summary>
+        private Task<Result> LeerInvertido()
+        {
+            return new MobileBarcodeScanner().Scan(new MobileBarcodeScanningOptions { TryHarder = true, TryInverted = true });
+        }
+
+        /// <summary>
+        /// Fills the first empty photo slot of three; once all are taken it says so.
+        /// </summary>
+        private async void BtnAddFoto_Clicked(object sender, EventArgs e)
+        {
+            string nombreImagen = actualUser.Id.ToString() + "_" + txtCodigo.Text;
+            if (string.IsNullOrEmpty(fotoUno))
+            {
+                await TomarFoto(nombreImagen + "_F1", 1);
+            }
+            else if (string.IsNullOrEmpty(fotoDos))
+            {
+                await TomarFoto(nombreImagen + "_F2", 2);
+            }
+            else if (string.IsNullOrEmpty(fotoTres))
+            {
+                await TomarFoto(nombreImagen + "_F3", 3);
+            }
+            else
+            {
+                await DisplayAlert("Fotos completas", "Usted ya capturó 3 fotos de respaldo.", "Aceptar");
+            }
+        }
+
+        /// <summary>
+        /// Keeps the capture offline as pending (sent by the next sync) and goes back to the history.
+        /// </summary>
+        private async void BtnGuardar_Clicked(object sender, EventArgs e)
+        {
+            if (String.IsNullOrEmpty(txtCodigo.Text))
+            {
+                await DisplayAlert("Faltan datos", "Debe capturar un código o ingresarlo manualmente.", "Aceptar");
+                return;
+            }
+            if (String.IsNullOrEmpty(txtContenedor.Text))
+            {
+                await DisplayAlert("Faltan datos", "Debe ingresar el Número de Contenedor o Guía.", "Aceptar");
+                return;
+            }
+            if (String.IsNullOrEmpty(txtRemarks.Text))
+            {
+                txtRemarks.Text = "N/A";
+            }
+            CaptureRepository.Instancia.AddCaptureObj(new Capture
+            {
+                IdUser = actualUser.Id,
+                IdSupervisor = actualUser.Idsupervisor,
+                PrimaryNumber = txtCodigo.Text,
+                ContainerNumber = txtContenedor.Text,
+                Remarks = txtRemarks.Text,
+                FotoSello = fotoSello,
+                Location = actualUser.Location,
+                DescLocation = actualUser.DescLocation,
+                Fecha = DateTime.Now,
+                FlagEnviado = 0,
+                IsVisible = 1,
+                Foto1 = fotoUno,
+                Foto2 = fotoDos,
+                Foto3 = fotoTres
+            });
+            while (Application.Current.MainPage.Navigation.ModalStack.Count > 0)
+            {
+                await Application.Current.MainPage.Navigation.PopModalAsync(false);
+            }
+            await Application.Current.MainPage.Navigation.PushModalAsync(new OptionsPage(actualUser));
         }
     }
 }

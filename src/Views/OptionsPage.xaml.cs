@@ -205,7 +205,7 @@ namespace appFenravexSealCheck.Views
 
                         var httpClient = new HttpClient();
 
-                        var apiUrl = "https://api.sealcheck.example/SEALCHECK/api/CaptureAPI.php";
+                        var apiUrl = Helpers.ServerSetting.Address("https://api.sealcheck.example/SEALCHECK/api/CaptureAPI.php");
                         var httpResponseMessage = await httpClient.PostAsync(apiUrl, form);
                         Respuesta = await httpResponseMessage.Content.ReadAsStringAsync();
                     }

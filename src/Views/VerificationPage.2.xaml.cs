@@ -15,7 +15,6 @@ using ZXing.Net.Mobile.Forms;
 using Xamarin.Essentials;
 using System.Linq;
 using Newtonsoft.Json;
-using appFenravexSealCheck.Handlers;
 using ZXing;
 
 namespace appFenravexSealCheck.Views
@@ -68,7 +67,7 @@ namespace appFenravexSealCheck.Views
               using (HttpClient client = new HttpClient())
 
               {
-                string url = "https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php";
+                string url = Helpers.ServerSetting.Address("https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php");
                 HttpResponseMessage response = await client.PostAsync(url, formData);
                 string responseString = await response.Content.ReadAsStringAsync();
                 mensaje = responseString;
@@ -640,7 +639,7 @@ namespace appFenravexSealCheck.Views
                     using (HttpClient client = new HttpClient())
 
                     {
-                        string url = "https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php";
+                        string url = Helpers.ServerSetting.Address("https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php");
                         HttpResponseMessage response = await client.PostAsync(url, formData);
 
                         string responseString = await response.Content.ReadAsStringAsync();

@@ -275,7 +275,7 @@ namespace appFenravexSealCheck.Views
                         dialog.PercentComplete = 30;
 
                         var result = await manager.GetSelloInfo(txtCodigo.Text, actualUser);
-                        IList<Capture> captures = result;
+                        IList<Capture> captures = new List<Capture>(result);
                         if (captures.Count > 0)
                         {
                             Capture item = captures[0];
@@ -553,7 +553,7 @@ namespace appFenravexSealCheck.Views
 
                     using (var client = new HttpClient())
                     {
-                        var requestUri = "https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php";
+                        var requestUri = Helpers.ServerSetting.Address("https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php");
                         var response = await client.PostAsync(requestUri, content);
                         var answer = await response.Content.ReadAsStringAsync();
                         mensaje = answer;
