@@ -15,7 +15,8 @@ namespace PhoneStandIn
     public class Phone : IDisposable
     {
         readonly UiThread ui = new UiThread();
-        readonly List<(Element element, object row)> shown = new List<(Element, object)>();
+        readonly SynchronizationContext before = SynchronizationContext.Current;
+        readonly List<(Element element, ListView list, object row)> shown = new List<(Element, ListView, object)>();
         AlertArguments alert;
         TaskCompletionSource<string> camera;
         Page lastTop;
@@ -88,12 +89,7 @@ namespace PhoneStandIn
         void Command(string line)
         {
             string[] words = line.Trim().Split(new[] { ' ' }, 3);
-            Element element = null;
-            object row = null;
-            if (words.Length > 1 && int.TryParse(words[1], out int number) && number > 0 && number <= shown.Count)
-            {
-                (element, row) = shown[number - 1];
-            }
+            var (element, list, row) = words.Length > 1 ? Target(words[1]) : default;
             switch (words[0])
             {
                 case "list":
@@ -122,12 +118,24 @@ namespace PhoneStandIn
                     }
                     return;
                 case "pick" when row != null:
-                    ((ListView)element).SelectedItem = row;
+                    list.SelectedItem = row;
                     return;
                 case "":
                     return;
             }
-            Console.WriteLine("(commands: list | type N text | tick N | tap N | pick N | quit; N from the last list)");
+            Console.WriteLine("(commands: list | type N text | tick N | tap N | pick N | quit; N: a number of the last list, or a name or text shown there)");
+        }
+
+        /// <summary>What a number of the last list stands for, or what the top page shows under that name or text.</summary>
+        (Element element, ListView list, object row) Target(string word)
+        {
+            if (int.TryParse(word, out int number))
+            {
+                return number > 0 && number <= shown.Count ? shown[number - 1] : default;
+            }
+            shown.Clear();
+            Walk(TopPage, null, null, "", false);
+            return shown.FirstOrDefault(s => s.element.StyleId == word || (s.element as Button)?.Text == word || (s.element as Label)?.Text == word);
         }
 
         void Settle()
@@ -145,10 +153,10 @@ namespace PhoneStandIn
         {
             shown.Clear();
             Console.WriteLine("== " + TopPage.GetType().Name + " ==");
-            Walk(TopPage, "");
+            Walk(TopPage, null, null, "", true);
         }
 
-        void Walk(Element element, string indent)
+        void Walk(Element element, ListView list, object row, string indent, bool print)
         {
             if (element is VisualElement view && !view.IsVisible)
             {
@@ -156,55 +164,61 @@ namespace PhoneStandIn
             }
             string locked = element is VisualElement v && !v.IsEnabled ? " (locked)" : "";
             string name = string.IsNullOrEmpty(element.StyleId) ? "" : " " + element.StyleId;
+            void Show(string text)
+            {
+                shown.Add((element, list, row));
+                if (print)
+                {
+                    Console.WriteLine(shown.Count.ToString().PadLeft(3) + " " + indent + text);
+                }
+            }
             switch (element)
             {
                 case InputView input:
-                    Show(element, null, indent + (input is Editor ? "editor" : "entry") + name + ": \"" + input.Text + "\"" + locked);
+                    Show((input is Editor ? "editor" : "entry") + name + ": \"" + input.Text + "\"" + locked);
                     return;
                 case CheckBox box:
-                    Show(element, null, indent + "check box" + name + ": " + (box.IsChecked ? "[x]" : "[ ]") + locked);
+                    Show("check box" + name + ": " + (box.IsChecked ? "[x]" : "[ ]") + locked);
                     return;
                 case Button button:
-                    Show(element, null, indent + "button" + name + " \"" + button.Text + "\"" + (button.CommandParameter == null ? "" : " (" + button.CommandParameter + ")") + locked);
+                    Show("button" + name + " \"" + button.Text + "\"" + (button.CommandParameter == null ? "" : " (" + button.CommandParameter + ")") + locked);
                     return;
                 case Image image when name != "" || image.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
-                    Show(element, null, indent + "image" + name + ": " + image.Source);
+                    Show("image" + name + ": " + image.Source);
                     return;
                 case Label label when !string.IsNullOrEmpty(label.Text):
-                    Show(element, null, indent + "label" + name + ": " + label.Text);
+                    Show("label" + name + ": " + label.Text);
                     return;
-                case ListView list:
-                    var groups = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
-                    for (int g = 0; g < (list.IsGroupingEnabled ? groups.Count : 1); g++)
+                case ListView listView:
+                    var groups = ((ITemplatedItemsView<Cell>)listView).TemplatedItems;
+                    for (int g = 0; g < (listView.IsGroupingEnabled ? groups.Count : 1); g++)
                     {
-                        var group = list.IsGroupingEnabled ? groups.GetGroup(g) : groups;
-                        if (list.IsGroupingEnabled)
+                        var group = listView.IsGroupingEnabled ? groups.GetGroup(g) : groups;
+                        if (listView.IsGroupingEnabled)
                         {
-                            Walk(group.HeaderContent is ViewCell header ? header.View : group.HeaderContent, indent);
+                            Walk(((ViewCell)group.HeaderContent).View, null, null, indent, print);
                         }
                         foreach (var cell in group)
                         {
-                            Show(list, cell.BindingContext, indent + "  row");
-                            Walk(cell is ViewCell viewCell ? viewCell.View : cell, indent + "    ");
+                            Walk(cell, listView, cell.BindingContext, indent + "  ", print);
                         }
                     }
+                    return;
+                case ViewCell cell:
+                    Show("row");
+                    Walk(cell.View, list, row, indent + "  ", print);
                     return;
             }
             foreach (var child in ((IElementController)element).LogicalChildren)
             {
-                Walk(child, indent);
+                Walk(child, list, row, indent, print);
             }
-        }
-
-        void Show(Element element, object row, string text)
-        {
-            shown.Add((element, row));
-            Console.WriteLine(shown.Count.ToString().PadLeft(3) + " " + text);
         }
 
         public void Dispose()
         {
             MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
+            SynchronizationContext.SetSynchronizationContext(before);
         }
     }
 }

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace SealCheck
 {
-    public class Capture
+    public class StoredCapture
     {
         public int IdUser { get; set; }
         public int IdSupervisor { get; set; }
@@ -36,7 +36,7 @@ namespace SealCheck
 
         public List<JsonObject> Users { get; } = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "users.json"))).AsArray().Select(u => u.AsObject()).ToList();
         public List<SignIn> SignIns { get; } = new List<SignIn>();
-        public List<Capture> Captures { get; } = new List<Capture>();
+        public List<StoredCapture> Captures { get; } = new List<StoredCapture>();
         public List<Report> Reports { get; } = new List<Report>();
         public WebApplication Web { get; }
 
@@ -108,7 +108,7 @@ namespace SealCheck
             switch (Field("op"))
             {
                 case "1":
-                    Captures.Add(new Capture
+                    Captures.Add(new StoredCapture
                     {
                         IdUser = int.Parse(Field("i")),
                         IdSupervisor = form.ContainsKey("ic") ? int.Parse(Field("ic")) : 0,
