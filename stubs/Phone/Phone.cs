@@ -89,7 +89,8 @@ namespace PhoneStandIn
         void Command(string line)
         {
             string[] words = line.Trim().Split(new[] { ' ' }, 3);
-            var (element, list, row) = words.Length > 1 ? Target(words[1]) : default;
+            string rest = words.Length > 1 ? line.Trim().Substring(words[0].Length + 1) : "";
+            var (element, list, row) = words.Length > 1 ? Target(words[0] == "type" ? words[1] : rest) : default;
             switch (words[0])
             {
                 case "list":
