@@ -75,6 +75,10 @@ namespace Tests
             return capture;
         }
 
+        /// <summary>The number that a listing gives the first line holding the text.</summary>
+        public static string NumberOf(string listing, string text) =>
+            listing.Split('\n').First(line => line.Contains(text)).Trim().Split(' ')[0];
+
         public void StopServer()
         {
             // Stopped off the phone's UI thread, which is not running while the test waits.

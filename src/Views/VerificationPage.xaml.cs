@@ -442,19 +442,19 @@ namespace appFenravexSealCheck.Views
                 {
                     case 1:
                         imgF1 = capturedImage;
-                        // The factory opens a new stream each time the image is drawn, so the
-                        // preview does not consume the upload stream.
-                        imgFoto1.Source = ImageSource.FromStream(() => { return capturedImage.GetStream(); });
+                        // The preview shows the photo's file, so a double tap hands its path to the
+                        // viewer and the upload stream is not consumed.
+                        imgFoto1.Source = capturedImage.Path;
                         fotoUno = capturedImage.Path;
                         break;
                     case 2:
                         imgF2 = capturedImage;
-                        imgFoto2.Source = ImageSource.FromStream(() => { return capturedImage.GetStream(); });
+                        imgFoto2.Source = capturedImage.Path;
                         fotoDos = capturedImage.Path;
                         break;
                     case 3:
                         imgF3 = capturedImage;
-                        imgFoto3.Source = ImageSource.FromStream(() => { return capturedImage.GetStream(); });
+                        imgFoto3.Source = capturedImage.Path;
                         fotoTres = capturedImage.Path;
                         break;
                     default:
