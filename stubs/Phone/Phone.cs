@@ -29,7 +29,7 @@ namespace PhoneStandIn
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, args) =>
             {
                 alert = args;
-                Console.WriteLine("[alert] " + args.Title + ": " + args.Message + "  [" + string.Join("] [", new[] { args.Accept, args.Cancel }.Where(b => b != null)) + "]");
+                Console.WriteLine("[alert] " + args.Title + ": " + args.Message + "  [" + string.Join("] [", Buttons(args)) + "]");
             });
             MobileBarcodeScanner.Camera = () =>
             {
@@ -79,12 +79,14 @@ namespace PhoneStandIn
             bool accept = string.Equals(button, args.Accept, StringComparison.OrdinalIgnoreCase);
             if (!accept && !string.Equals(button, args.Cancel, StringComparison.OrdinalIgnoreCase))
             {
-                Console.WriteLine("(press a button of the alert: " + string.Join(" or ", new[] { args.Accept, args.Cancel }.Where(b => b != null)) + ")");
+                Console.WriteLine("(press a button of the alert: " + string.Join(" or ", Buttons(args)) + ")");
                 return;
             }
             alert = null;
             args.SetResult(accept);
         }
+
+        static IEnumerable<string> Buttons(AlertArguments args) => new[] { args.Accept, args.Cancel }.Where(b => b != null);
 
         void Command(string line)
         {
