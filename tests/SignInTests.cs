@@ -38,13 +38,20 @@ namespace Tests
             Assert.Empty(session.Server.SignIns);
         }
 
-        [Fact]
-        public void Offline_the_last_sign_in_of_the_day_opens_the_options_page()
+        /// <summary>Carla signed in online, left, and the server stopped answering.</summary>
+        static AppSession OfflineAfterSignIn()
         {
-            using var session = new AppSession();
+            var session = new AppSession();
             session.SignIn("carla@sealcheck.test", "sello2026");
             session.Type("tap Salir", "Si");
             session.StopServer();
+            return session;
+        }
+
+        [Fact]
+        public void Offline_the_last_sign_in_of_the_day_opens_the_options_page()
+        {
+            using var session = OfflineAfterSignIn();
             string output = session.Type("tap Ingresar", "Ok", "Continuar");
             Assert.Contains("[alert] Sin internet", output);
             Assert.Contains("[alert] Bienvenido: Carla Rivas", output);
@@ -55,10 +62,7 @@ namespace Tests
         [Fact]
         public void Offline_unknown_data_or_a_sign_in_older_than_a_day_is_refused()
         {
-            using var session = new AppSession();
-            session.SignIn("carla@sealcheck.test", "sello2026");
-            session.Type("tap Salir", "Si");
-            session.StopServer();
+            using var session = OfflineAfterSignIn();
             Assert.Contains("No se pudo comprobar su último acceso", session.Type("type txtPassword otra", "tap Ingresar", "Ok"));
 
             using (var db = new SQLiteConnection(Path.Combine(session.AppData, "appFenravexSealCheck.db3")))
