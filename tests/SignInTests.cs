@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using appFenravexSealCheck.Models;
 using SQLite;
 using Xunit;
@@ -27,6 +28,10 @@ namespace Tests
             Assert.Contains("lblNombreRol: Inspector", output);
             Assert.Equal("Carla Rivas", UserRepsitory.Instancia.GetLastLoginUser("carla@sealcheck.test", "sello2026").Username);
             Assert.Equal(7, Assert.Single(session.Server.SignIns).IdUser);
+            using (var db = new SQLiteConnection(Path.Combine(session.AppData, "appFenravexSealCheck.db3")))
+            {
+                Assert.NotEqual("sello2026", db.ExecuteScalar<string>("SELECT Otd FROM user"));
+            }
         }
 
         [Fact]
@@ -81,6 +86,9 @@ namespace Tests
             Assert.Contains("[alert] Error: Debe ingresar su email", session.Type("tap ¿Olvidó su password?"));
             Assert.Contains("[alert] Revice su buzón de correo", session.Type("Aceptar", "type txtMail mario@sealcheck.test", "tap ¿Olvidó su password?"));
             Assert.Contains("[alert] Proceso denegado", session.Type("Ok", "type txtMail nadie@sealcheck.test", "tap ¿Olvidó su password?"));
+            session.Server.Users.Add(JsonNode.Parse("{ \"id\": \"siete\", \"email\": \"raro@sealcheck.test\" }").AsObject());
+            Assert.Contains("[alert] Fallo de comunicación", session.Type("Ok", "type txtMail raro@sealcheck.test", "tap ¿Olvidó su password?"));
+            Assert.Contains("entry txtMail: \"raro@sealcheck.test\"\n", session.Type("Ok", "list"));
             session.StopServer();
             Assert.Contains("[alert] No hay conexión", session.Type("Ok", "tap ¿Olvidó su password?"));
         }

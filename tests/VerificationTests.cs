@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using appFenravexSealCheck.Views;
+using SealCheck;
 using Xunit;
 
 namespace Tests
@@ -55,6 +56,10 @@ namespace Tests
             Assert.Equal("x", report.Type);
             Assert.StartsWith("ERROR", report.Remarks);
             Assert.Contains(report.Files, file => file.Contains("_WAR_"));
+
+            Assert.Contains("[alert] ¿Existen mas sellos?", session.Type("tap btnVerificar", "Ok"));
+            session.StopServer();
+            Assert.Contains("[alert] Fallo de comunicación", session.Type("No"));
         }
 
         [Fact]
@@ -65,6 +70,8 @@ namespace Tests
             Assert.Contains("[ERROR] Número de contenedor no coincide", session.Type("Ok", "list"));
             var report = Assert.Single(session.Server.Reports);
             Assert.Equal(("w", "CONT-1", "CONT-9", 2), (report.Type, report.Container, report.CheckedContainer, report.Files.Count));
+            session.StopServer();
+            Assert.Contains("[alert] Fallo de comunicación", session.Type("tap btnVerificar", "Ok"));
         }
 
         [Fact]
@@ -77,6 +84,11 @@ namespace Tests
             var report = Assert.Single(session.Server.Reports);
             Assert.Equal(("w", "SEAL-X", "CONT-1"), (report.Type, report.Seal, report.Container));
             Assert.StartsWith("SELLO NO EXISTE", report.Remarks);
+
+            session.Server.Captures.Add(new StoredCapture { PrimaryNumber = "SEAL-F", ContainerNumber = "CONT-1", Fecha = "sin fecha" });
+            string output = session.Type("tap btnRepetir", "tap Iniciar Lectura", "SEAL-F", "list");
+            Assert.Contains("lblRutaImagen: Problema de comunicación con el servidor", output);
+            Assert.DoesNotContain("NO EXISTE", output);
         }
 
         [Fact]
@@ -103,6 +115,8 @@ namespace Tests
             Assert.Equal(("x", "Sello roto"), (report.Type, report.Remarks));
             Assert.Contains("[alert] No hay cambios", session.Type("Ok", "tap Reportar Novedad"));
             Assert.Contains("lblRutaImagen: ¡ATENCION! CODIGO REPORTADO", session.Type("Ok", "tap btnRepetir", "tap Iniciar Lectura", "SEAL-1", "list"));
+            session.Server.Captures.Add(new StoredCapture { PrimaryNumber = "SEAL-R", ContainerNumber = "CONT-1", Remarks = "REPORTADO en puerto", Fecha = "2026-12-01 08:00:00" });
+            Assert.Contains("lblRutaImagen: ¡ATENCION! CODIGO REPORTADO", session.Type("tap btnRepetir", "tap Iniciar Lectura", "SEAL-R", "list"));
         }
 
         [Fact]

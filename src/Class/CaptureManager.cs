@@ -24,7 +24,7 @@ namespace appFenravexSealCheck.Class
 
         public async Task<string> VerificaConexionServer()
         {
-            var client = GetCliente();
+            using var client = GetCliente();
             int Contador = 0;
 
             try
@@ -74,7 +74,7 @@ namespace appFenravexSealCheck.Class
                     form.Add(new StringContent(""), "u");
                 }
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 string urlSite = Helpers.ServerSetting.Address(URL);
                 var response = await client.PostAsync(urlSite, form);
                 if (response.IsSuccessStatusCode)
@@ -87,13 +87,13 @@ namespace appFenravexSealCheck.Class
             catch (Exception ex)
             {
                 string sms = "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar más luego";
-                return Enumerable.Empty<Capture>();
+                throw new Exception(sms, ex);
             }
         }
 
         public async Task<IEnumerable<Capture>> GetCapturaInfo(string CodSello, int CodCliente)
         {
-            var client = GetCliente();
+            using var client = GetCliente();
             var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=1" + "&cs=" + CodSello + "&cc=" + CodCliente.ToString()));
             if (response.IsSuccessStatusCode)
             {
@@ -104,7 +104,7 @@ namespace appFenravexSealCheck.Class
 
         public async Task<IEnumerable<Capture>> LoadCapturaInfo(Capture objCaptura)
         {
-            var client = GetCliente();
+            using var client = GetCliente();
             var response = await client.GetAsync(Helpers.ServerSetting.Address(URL));
             if (response.IsSuccessStatusCode)
             {

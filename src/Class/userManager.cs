@@ -24,7 +24,7 @@ namespace appFenravexSealCheck.Class
 
         public async Task<string> VerificaConexionServer()
         {
-            var client = GetCliente();
+            using var client = GetCliente();
             int Contador = 0;
 
             try
@@ -51,7 +51,7 @@ namespace appFenravexSealCheck.Class
         public async Task<IEnumerable<users>> GetUsuarios()
         {
 
-            var client = GetCliente();
+            using var client = GetCliente();
             var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=1"));
             if (response.IsSuccessStatusCode)
             {
@@ -62,7 +62,7 @@ namespace appFenravexSealCheck.Class
 
         public async Task<IList<users>> GetUsuarioLogin(string email, string clave)
         {
-            var client = GetCliente();
+            using var client = GetCliente();
             try
             {
                 var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=1" + "&e=" + Uri.EscapeDataString(email ?? "") + "&p=" + Uri.EscapeDataString(clave ?? "")));
@@ -82,7 +82,7 @@ namespace appFenravexSealCheck.Class
         public async Task<IList<users>> SetUsuarioLoginServer(int IdUser, string location, DateTime fecha)
         {
             
-            var client = GetCliente();
+            using var client = GetCliente();
             string URLGoTo = Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=11" + "&i=" + IdUser.ToString() + "&l=" + location + "&f=" + fecha.ToString("yyyy-MM-dd HH:mm:ss"));
             var response = await client.GetAsync(URLGoTo);
             if (response.IsSuccessStatusCode)
@@ -96,7 +96,7 @@ namespace appFenravexSealCheck.Class
         public async Task<IList<users>> SendUsuarioEmailKey(string mail)
         {
 
-            var client = GetCliente();
+            using var client = GetCliente();
             string URLGoTo = Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=12" + "&m=" + mail.ToString());
             var response = await client.GetAsync(URLGoTo);
             if (response.IsSuccessStatusCode)

@@ -264,7 +264,10 @@ namespace appFenravexSealCheck.Models
             }
             catch (Exception ex)
             {
-
+                IsVisibleTxt = false;
+                IsRunningTxt = false;
+                IsEnabledTxt = true;
+                await App.Current.MainPage.DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message + "]. Intente en unos segundos!", "Ok");
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using SQLite;
 
 namespace appFenravexSealCheck.Models
@@ -73,7 +75,7 @@ namespace appFenravexSealCheck.Models
                     Idsupervisor = idsupervisor,
                     Username = username,
                     Email = email,
-                    Otd = password,
+                    Otd = Hash(email, password),
                     IdRol = idrol,
                     NombreRol = nombreRol,
                     Foto = foto,
@@ -99,7 +101,7 @@ namespace appFenravexSealCheck.Models
             {
 
 
-                foreach (var registro in con.Query<User>("SELECT * FROM user WHERE Email= ? AND Otd = ?", email, password))
+                foreach (var registro in con.Query<User>("SELECT * FROM user WHERE Email= ? AND Otd = ?", email, Hash(email, password)))
                 {
                     User objUser = new User()
                     {
@@ -126,6 +128,18 @@ namespace appFenravexSealCheck.Models
                 EstadoMensaje = ex.Message;
             }
             return null;
+        }
+
+        /// <summary>
+        /// The device keeps no password: Otd holds a PBKDF2 hash of it, salted with the email, which the offline
+        /// sign-in compares with the hash of the typed password.
+        /// </summary>
+        static string Hash(string email, string password)
+        {
+            using (var pbkdf2 = new Rfc2898DeriveBytes(password ?? "", Encoding.UTF8.GetBytes("appFenravexSealCheck:" + email), 10000))
+            {
+                return Convert.ToBase64String(pbkdf2.GetBytes(32));
+            }
         }
 
         public IEnumerable<User> GetAllUsers()

@@ -112,6 +112,7 @@ namespace appFenravexSealCheck.Views
                 zxing.AutoFocus();
                 Device.BeginInvokeOnMainThread(async () =>
                 {
+                    lblLocalidad.Text = actualUser.DescLocation;
                     zxing.IsScanning = false;
                     zxing.AutoFocus(0, 500);
                     // The modal is closed before the fields are updated, so focus lands on this
@@ -159,7 +160,6 @@ namespace appFenravexSealCheck.Views
 
                     }
                 });
-                lblLocalidad.Text = actualUser.DescLocation;
             };
             Application.Current.MainPage.Navigation.PushModalAsync(
                new NavigationPage(zxing)
@@ -172,7 +172,7 @@ namespace appFenravexSealCheck.Views
         {
             // The photo name is the user id plus the current local time, which keeps names from
             // different users apart.
-            string cadenaDatosHora = actualUser.Id.ToString() + "_" + DateTime.Now.ToString("yyyMMddhhmmss");
+            string cadenaDatosHora = actualUser.Id.ToString() + "_" + DateTime.Now.ToString("yyyMMddHHmmss");
 
             // The photo is taken before scanning, so a picture exists even when the code cannot be
             // read.

@@ -119,7 +119,7 @@ namespace appFenravexSealCheck.Views
 
             Boolean Conectado = false;
 
-            using (var dialog = Acr.UserDialogs.UserDialogs.Instance.Progress(Title = "Conectando...", null, null, true))
+            using (var dialog = Acr.UserDialogs.UserDialogs.Instance.Progress(title: "Conectando...", null, null, true))
             {
                 await Task.Delay(500);
                 dialog.PercentComplete = 50;
@@ -203,7 +203,7 @@ namespace appFenravexSealCheck.Views
                             form.Add(new StreamContent(mediaFile3.GetStream()), "\"foto3\"", "\"" + mediaFile3.Path + "\"");
                         }
 
-                        var httpClient = new HttpClient();
+                        using var httpClient = new HttpClient();
 
                         var apiUrl = Helpers.ServerSetting.Address("https://api.sealcheck.example/SEALCHECK/api/CaptureAPI.php");
                         var httpResponseMessage = await httpClient.PostAsync(apiUrl, form);
@@ -279,10 +279,8 @@ namespace appFenravexSealCheck.Views
                 int cnt = Application.Current.MainPage.Navigation.ModalStack.Count();
                 if (cnt > 0)
                 {
-                    // The bound is re-read each pass while pops shrink the stack, so the loop
-                    // stops early; with 4 modals it pops 2 (i=0: count 4; i=1: count 3; i=2: count
-                    // 2, stop).
-                    for (int i = 0; i <= Application.Current.MainPage.Navigation.ModalStack.Count(); i++)
+                    // Pops the cnt modal pages counted before the loop, so the stack is emptied.
+                    for (int i = 0; i < cnt; i++)
                         await Application.Current.MainPage.Navigation.PopModalAsync(false);
                 }
             }
@@ -401,7 +399,7 @@ namespace appFenravexSealCheck.Views
         {
             Boolean Conectado = false;
 
-            using (var dialog = Acr.UserDialogs.UserDialogs.Instance.Progress(Title = "Conectando...", null, null, true))
+            using (var dialog = Acr.UserDialogs.UserDialogs.Instance.Progress(title: "Conectando...", null, null, true))
             {
                 await Task.Delay(500);
                 dialog.PercentComplete = 50;

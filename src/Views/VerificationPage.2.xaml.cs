@@ -22,10 +22,9 @@ namespace appFenravexSealCheck.Views
     public partial class VerificationPage : ContentPage
     {
         /// <summary>
-        /// Sends the verification record to the server. The method is async void and its catch
-        /// block is empty, so callers cannot await it and any failure, such as a null field or a
-        /// network error, is silently dropped. The "tipo" value goes out as field "w". Only "CLOSE"
-        /// updates the UI and shows the server reply.
+        /// Sends the verification record to the server. The method is async void, so callers cannot
+        /// await it; a failure, such as a null field or a network error, is shown in an alert. The
+        /// "tipo" value goes out as field "w". Only "CLOSE" updates the UI and shows the server reply.
         /// </summary>
         async private void ReportaCierre(string tipo = "CLOSE")
         {
@@ -37,7 +36,7 @@ namespace appFenravexSealCheck.Views
 
               // The prefix is written into the remarks box itself, not a copy. The text sent as
               // "u" carries it, and so does anything later built from txtRemarks.Text.
-              if (flagEncontrado == false)
+              if (flagEncontrado == false && !txtRemarks.Text.StartsWith("SELLO NO EXISTE"))
               {
                     txtRemarks.Text = "SELLO NO EXISTE " + txtRemarks.Text;
               }
@@ -89,9 +88,9 @@ namespace appFenravexSealCheck.Views
 
                     if (mensaje.Contains("ERROR"))
                     {
-                        using (var dialog = UserDialogs.Instance.Progress(Title = "Analizando", null, null, true))
+                        using (var dialog = UserDialogs.Instance.Progress(title: "Analizando", null, null, true))
                         {
-                            CapturarPantalla();
+                            await CapturarPantalla();
                             await Task.Delay(500);
                             dialog.PercentComplete = 50;
                             ReportaWarning("x");
@@ -103,9 +102,9 @@ namespace appFenravexSealCheck.Views
                   }         
               }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar en unos segundos!", "Ok");
             }
         }
 
@@ -217,7 +216,7 @@ namespace appFenravexSealCheck.Views
                     else
                     {
                         txtRemarks.Text = "[VERIFICACION OK]\n";
-                        using (var dialog = UserDialogs.Instance.Progress(Title = "Analizando", null, null, true))
+                        using (var dialog = UserDialogs.Instance.Progress(title: "Analizando", null, null, true))
                         {                            
                             await Task.Delay(100);
                             dialog.PercentComplete = 50;
@@ -248,7 +247,7 @@ namespace appFenravexSealCheck.Views
                             lblRutaImagen.Text = "";
                             // The image name is the user id plus a local timestamp, for example
                             // "15_20240305020709".
-                            string nombreImagen = actualUser.Id.ToString() + "_" + DateTime.Now.ToString("yyyMMddhhmmss");
+                            string nombreImagen = actualUser.Id.ToString() + "_" + DateTime.Now.ToString("yyyMMddHHmmss");
                             
                             await TomarFoto(nombreImagen, 0);
 
@@ -283,7 +282,7 @@ namespace appFenravexSealCheck.Views
 
                                 // The loading overlay covers only the server lookup. The code
                                 // field is then locked so the verified code cannot be edited.
-                                UserDialogs.Instance.ShowLoading(Title = "consultando...");
+                                UserDialogs.Instance.ShowLoading(title: "consultando...");
                                 await ConsultarSelloAlServer();
                                 UserDialogs.Instance.HideLoading();
                                 txtCodigo.IsEnabled = false;
@@ -303,7 +302,7 @@ namespace appFenravexSealCheck.Views
                             // ReportaCierre is not awaited. The progress dialog reaches 100 while
                             // the close request may still be in flight.
                             await Task.Delay(3000);
-                            using (var dialog = UserDialogs.Instance.Progress(Title = "Analizando", null, null, true))
+                            using (var dialog = UserDialogs.Instance.Progress(title: "Analizando", null, null, true))
                             {                            
                                 await Task.Delay(500);
                                 dialog.PercentComplete = 30;
@@ -324,9 +323,9 @@ namespace appFenravexSealCheck.Views
 
                     await DisplayAlert("Datos Errados", "Novedades detectadas! \nRevise las observaciones y considere reportar la novedad.", "Ok");
                     UserDialogs.Instance.ShowLoading("Sincronizando...");
-                    using (var dialog = UserDialogs.Instance.Progress(Title = "Analizando", null, null, true))
+                    using (var dialog = UserDialogs.Instance.Progress(title: "Analizando", null, null, true))
                     {
-                        CapturarPantalla();
+                        await CapturarPantalla();
                         await Task.Delay(1000);
                         dialog.PercentComplete = 50;
                         ReportaWarning("w");
@@ -351,9 +350,9 @@ namespace appFenravexSealCheck.Views
                 actualCapture.Remarks = txtRemarks.Text.ToString();
                 await DisplayAlert("Reporte Novedad", "Este sello no fue encontrado, considere reportar la novedad", "Ok");
 
-                using (var dialog = UserDialogs.Instance.Progress(Title = "Analizando", null, null, true))
+                using (var dialog = UserDialogs.Instance.Progress(title: "Analizando", null, null, true))
                 {
-                    CapturarPantalla();
+                    await CapturarPantalla();
                     await Task.Delay(1000);
                     dialog.PercentComplete = 50;
                     ReportaWarning("w");
@@ -430,7 +429,7 @@ namespace appFenravexSealCheck.Views
         {
           if (Application.Current.MainPage.Navigation.ModalStack.Count() > 0)
               {
-                  for (int i = 0; i <= Application.Current.MainPage.Navigation.ModalStack.Count(); i++)
+                  while (Application.Current.MainPage.Navigation.ModalStack.Count() > 0)
                   {
                       await Application.Current.MainPage.Navigation.PopModalAsync(false);
                   }
@@ -446,7 +445,7 @@ namespace appFenravexSealCheck.Views
         {
             if (Application.Current.MainPage.Navigation.ModalStack.Count() > 0)
             {
-                for (int i = 0; i <= Application.Current.MainPage.Navigation.ModalStack.Count(); i++)
+                while (Application.Current.MainPage.Navigation.ModalStack.Count() > 0)
                 {
                     await Application.Current.MainPage.Navigation.PopModalAsync(false);
                 }
@@ -464,7 +463,7 @@ namespace appFenravexSealCheck.Views
             {
                 if (Application.Current.MainPage.Navigation.ModalStack.Count() > 0)
                 {
-                    for (int i = 0; i <= Application.Current.MainPage.Navigation.ModalStack.Count(); i++)
+                    while (Application.Current.MainPage.Navigation.ModalStack.Count() > 0)
                     {
                         await Application.Current.MainPage.Navigation.PopModalAsync(false);
                     }
@@ -484,7 +483,7 @@ namespace appFenravexSealCheck.Views
             imgFoto1.Source = "ic_image";
             imgFoto2.Source = "ic_image";
             imgFoto3.Source = "ic_image";
-            string nombreImagen = actualUser.Id.ToString() + "_" + DateTime.Now.ToString("yyyMMddhhmmss");
+            string nombreImagen = actualUser.Id.ToString() + "_" + DateTime.Now.ToString("yyyMMddHHmmss");
             await TomarFoto(nombreImagen, 0);
 
 
@@ -607,11 +606,11 @@ namespace appFenravexSealCheck.Views
                     actualCapture.Location = actualUser.Location;
                     actualCapture.DescLocation = actualUser.DescLocation;
 
-                    if (flagEncontrado == false)
+                    if (flagEncontrado == false && !txtRemarks.Text.StartsWith("SELLO NO EXISTE"))
                     {
                         txtRemarks.Text = "SELLO NO EXISTE " + txtRemarks.Text;
                     }
-                    MultipartFormDataContent formData = new MultipartFormDataContent();
+                    using MultipartFormDataContent formData = new MultipartFormDataContent();
                     formData.Add(new StringContent("3"), "op");
                     formData.Add(new StringContent(actualCapture.IdUser.ToString()), "i");
                     formData.Add(new StringContent(actualCapture.ContainerNumber.ToString()), "j");
@@ -646,7 +645,7 @@ namespace appFenravexSealCheck.Views
 
                         mensaje = responseString;
 
-                        using (var dialog = UserDialogs.Instance.Progress(Title = "Reportando...", null, null, true))
+                        using (var dialog = UserDialogs.Instance.Progress(title: "Reportando...", null, null, true))
                         {
                             await Task.Delay(1000);
                             dialog.PercentComplete = 10;
@@ -678,6 +677,7 @@ namespace appFenravexSealCheck.Views
                 }
                 catch (Exception ex)
                 {
+                    UserDialogs.Instance.HideLoading();
                     await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar en unos segundos!", "Ok");
                 }
             }

@@ -221,7 +221,7 @@ namespace appFenravexSealCheck.Views
             bool Conectado = false;
             // The pauses only let the progress dialog be seen; they add about 1.5 s to every
             // connection check.
-            using (IProgressDialog dialog = UserDialogs.Instance.Progress(Title = "Conectando..."))
+            using (IProgressDialog dialog = UserDialogs.Instance.Progress(title: "Conectando..."))
             {
                 await Task.Delay(500);
                 dialog.PercentComplete = 50;
@@ -264,7 +264,7 @@ namespace appFenravexSealCheck.Views
             {
                 string baseURI="https://sealcheck.example/SEALCHECK/api/";
                 actualUser.Remarks=txtRemarks.Text;
-                using (IProgressDialog dialog = UserDialogs.Instance.Progress(Title = "Recuperando datos"))
+                using (IProgressDialog dialog = UserDialogs.Instance.Progress(title: "Recuperando datos"))
                 {
                     try
                     {
@@ -314,10 +314,9 @@ namespace appFenravexSealCheck.Views
                                 {
                                     lblLocalidad.Text = item.Remarks;
                                 }
-                                // Only a match after position 0 counts, so text that starts with
-                                // "REPORTADO" shows the normal found message. Remarks must not be
-                                // null here, unlike the check just above.
-                                if (item.Remarks.IndexOf("REPORTADO") > 0)
+                                // "REPORTADO" anywhere in the remarks marks a reported seal; null
+                                // remarks show the normal found message.
+                                if (item.Remarks?.IndexOf("REPORTADO") >= 0)
                                 {
                                     lblRutaImagen.Text = "¡ATENCION! CODIGO REPORTADO";
                                 }
@@ -357,9 +356,9 @@ namespace appFenravexSealCheck.Views
                             actualCapture=item;
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        lblRutaImagen.Text = "Este código NO EXISTE en el Sistema.";
+                        lblRutaImagen.Text = ex.Message;
                         lblLocalidad.Text = "Por favor, ingrese el número de Contenedor/Guía comprometido para registrar la gestión de verificación.";
                         Capture item = new Capture();
                         item.PrimaryNumber = txtCodigo.Text;
@@ -433,6 +432,7 @@ namespace appFenravexSealCheck.Views
             {
                 imgSello = capturedImage;
                 fotoSello = capturedImage.Path;
+                streamSello?.Dispose();
                 streamSello = capturedImage.GetStream();
 
             }
@@ -467,12 +467,13 @@ namespace appFenravexSealCheck.Views
         /// Saves the current screen as a JPEG in the app data directory, keeping the open stream in
         /// the field so a later upload can rewind and resend it.
         /// </summary>
-        private async void CapturarPantalla()
+        private async Task CapturarPantalla()
         {
             try
             {
                 var capture = await Screenshot.CaptureAsync();
                 var stream = await capture.OpenReadAsync();
+                this.stream?.Dispose();
                 this.stream=stream;
                 var imgFileName = actualUser.Id.ToString() + "_WAR_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg";
                 var path = Path.Combine(FileSystem.AppDataDirectory, imgFileName);
@@ -508,10 +509,10 @@ namespace appFenravexSealCheck.Views
                 {
                     actualCapture.Location = actualUser.Location;
                     actualCapture.DescLocation = actualUser.DescLocation;
-                    if (!flagEncontrado)
+                    if (!flagEncontrado && !txtRemarks.Text.StartsWith("SELLO NO EXISTE"))
                     {
-                        // Marks the remarks when the seal was not found; this edits the visible
-                        // text box, so each repeated call adds the prefix again.
+                        // Marks the remarks once when the seal was not found; this edits the
+                        // visible text box.
                         txtRemarks.Text = "SELLO NO EXISTE " + txtRemarks.Text;
                     }
                     content.Add(new StringContent(actualCapture.IdUser.ToString()), "i");
@@ -566,13 +567,12 @@ namespace appFenravexSealCheck.Views
                             }
                             await DisplayAlert("Resultado Validación", mensaje, "Ok");
                             if (mensaje.Contains("ERROR")) {
-                                using (IProgressDialog dialog = UserDialogs.Instance.Progress(Title = answer = "Analizando"))
+                                using (IProgressDialog dialog = UserDialogs.Instance.Progress(title: "Analizando"))
                                 {
-                                    // CapturarPantalla and ReportaWarning are async void and are
-                                    // not awaited; the one-second delays are the only thing
-                                    // spacing the screenshot, the second report and the dialog
-                                    // progress.
-                                    CapturarPantalla();
+                                    // The screenshot is saved before the second report is sent;
+                                    // ReportaWarning is async void and not awaited, so the
+                                    // one-second delays space it and the dialog progress.
+                                    await CapturarPantalla();
                                     await Task.Delay(1000);
                                     dialog.PercentComplete = 50;
                                     // Sends a second report of type "x" after a failed close.
@@ -591,9 +591,9 @@ namespace appFenravexSealCheck.Views
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar en unos segundos!", "Ok");
             }
         }
     }
