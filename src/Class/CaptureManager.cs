@@ -32,7 +32,7 @@ namespace appFenravexSealCheck.Class
                 while (Contador <= 3)
                 {
                     Contador++;
-                    var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=0"));
+                    var response = await client.GetAsync(Helpers.ServerSetting.Address(URL + "?op=0"));
                     if (response.IsSuccessStatusCode)
                     {
                         Contador = 4;
@@ -41,7 +41,7 @@ namespace appFenravexSealCheck.Class
                 }
                 return "ERROR";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return "ERROR";
             }
@@ -67,7 +67,7 @@ namespace appFenravexSealCheck.Class
 
                 if (!(actualUser.Remarks == null))
                 {
-                    form.Add(new StringContent(actualUser.Remarks.ToString()), "u");
+                    form.Add(new StringContent(actualUser.Remarks), "u");
                 }
                 else
                 {
@@ -86,7 +86,7 @@ namespace appFenravexSealCheck.Class
             }
             catch (Exception ex)
             {
-                string sms = "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar más luego";
+                string sms = "Problema de comunicación con el servidor [" + ex.Message + "]. Intente verificar más luego";
                 throw new Exception(sms, ex);
             }
         }
@@ -94,7 +94,7 @@ namespace appFenravexSealCheck.Class
         public async Task<IEnumerable<Capture>> GetCapturaInfo(string CodSello, int CodCliente)
         {
             using var client = GetCliente();
-            var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/CaptureAPI.php?op=1" + "&cs=" + CodSello + "&cc=" + CodCliente.ToString()));
+            var response = await client.GetAsync(Helpers.ServerSetting.Address(URL + "?op=1" + "&cs=" + CodSello + "&cc=" + CodCliente.ToString()));
             if (response.IsSuccessStatusCode)
             {
                 return JsonConvert.DeserializeObject<IEnumerable<Capture>>(await response.Content.ReadAsStringAsync());

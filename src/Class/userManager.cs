@@ -31,7 +31,7 @@ namespace appFenravexSealCheck.Class
             {
                 while (Contador <= 3)
                 {
-                    var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=0"));
+                    var response = await client.GetAsync(Helpers.ServerSetting.Address(URL + "?op=0"));
                     if (response.IsSuccessStatusCode)
                     {
                         Contador = 4;
@@ -41,7 +41,7 @@ namespace appFenravexSealCheck.Class
                 }
                 return "ERROR";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return "ERROR";
             }
@@ -52,7 +52,7 @@ namespace appFenravexSealCheck.Class
         {
 
             using var client = GetCliente();
-            var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=1"));
+            var response = await client.GetAsync(Helpers.ServerSetting.Address(URL + "?op=1"));
             if (response.IsSuccessStatusCode)
             {
                 return JsonConvert.DeserializeObject<IEnumerable<users>>(await response.Content.ReadAsStringAsync());
@@ -65,13 +65,13 @@ namespace appFenravexSealCheck.Class
             using var client = GetCliente();
             try
             {
-                var response = await client.GetAsync(Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=1" + "&e=" + Uri.EscapeDataString(email ?? "") + "&p=" + Uri.EscapeDataString(clave ?? "")));
+                var response = await client.GetAsync(Helpers.ServerSetting.Address(URL + "?op=1" + "&e=" + Uri.EscapeDataString(email ?? "") + "&p=" + Uri.EscapeDataString(clave ?? "")));
                 if (response.IsSuccessStatusCode)
                 {
                     return JsonConvert.DeserializeObject<IList<users>>(await response.Content.ReadAsStringAsync());
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -83,7 +83,7 @@ namespace appFenravexSealCheck.Class
         {
             
             using var client = GetCliente();
-            string URLGoTo = Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=11" + "&i=" + IdUser.ToString() + "&l=" + location + "&f=" + fecha.ToString("yyyy-MM-dd HH:mm:ss"));
+            string URLGoTo = Helpers.ServerSetting.Address(URL + "?op=11" + "&i=" + IdUser.ToString() + "&l=" + location + "&f=" + fecha.ToString("yyyy-MM-dd HH:mm:ss"));
             var response = await client.GetAsync(URLGoTo);
             if (response.IsSuccessStatusCode)
             {
@@ -97,7 +97,7 @@ namespace appFenravexSealCheck.Class
         {
 
             using var client = GetCliente();
-            string URLGoTo = Helpers.ServerSetting.Address("https://www.sealservice.example/SEALCHECK/api/LogInOutAPI.php?op=12" + "&m=" + mail.ToString());
+            string URLGoTo = Helpers.ServerSetting.Address(URL + "?op=12" + "&m=" + mail);
             var response = await client.GetAsync(URLGoTo);
             if (response.IsSuccessStatusCode)
             {

@@ -34,7 +34,7 @@ namespace appFenravexSealCheck.Models
             }
             if (instancia != null)
             {
-                instancia.con.Close(); ;
+                instancia.con.Close();
             }
 
             instancia = new CaptureRepository(filename);

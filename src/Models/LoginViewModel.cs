@@ -69,7 +69,7 @@ namespace appFenravexSealCheck.Models
         {
             
             
-            Application.Current.Properties["PathPhotoUsers"] = "https://www.sealservice.example/SEALCHECK/storage/images/personal/"; ;
+            Application.Current.Properties["PathPhotoUsers"] = "https://www.sealservice.example/SEALCHECK/storage/images/personal/";
             if (string.IsNullOrEmpty(email))
             {
                 await Application.Current.MainPage.DisplayAlert("Error", "Debe ingresar un email.", "Aceptar");
@@ -95,7 +95,7 @@ namespace appFenravexSealCheck.Models
                 await App.Current.MainPage.DisplayAlert("Sin internet", "Recuperando última sesión de Login...", "Ok");
                
                 //recupera obj User desde la base de datos local
-                User objUsrLocal = UserRepsitory.Instancia.GetLastLoginUser(EmailTxt.ToString(), PasswordTxt.ToString());
+                User objUsrLocal = UserRepsitory.Instancia.GetLastLoginUser(EmailTxt, PasswordTxt);
                 if (objUsrLocal != null)
                 {
                     // verifica fecha de ultimo acceso no supero un dia
@@ -118,7 +118,7 @@ namespace appFenravexSealCheck.Models
             else
             {
                 userManager manager = new userManager();
-                var result = await manager.GetUsuarioLogin(EmailTxt.ToString(), PasswordTxt.ToString());
+                var result = await manager.GetUsuarioLogin(EmailTxt, PasswordTxt);
 
                 if (result != null && result.Count > 0)
                 {
@@ -248,10 +248,10 @@ namespace appFenravexSealCheck.Models
                 {
 
                     userManager manager = new userManager();
-                    var result = await manager.SendUsuarioEmailKey(EmailTxt.ToString());
+                    var result = await manager.SendUsuarioEmailKey(EmailTxt);
                     if (result != null && result.Count > 0)
                     {
-                        await App.Current.MainPage.DisplayAlert("Revice su buzón de correo", "Recibirá las instrucciones a la cuenta: " + EmailTxt.ToString(), "Ok");
+                        await App.Current.MainPage.DisplayAlert("Revice su buzón de correo", "Recibirá las instrucciones a la cuenta: " + EmailTxt, "Ok");
                     }
                     else
                     {

@@ -36,7 +36,7 @@ namespace appFenravexSealCheck.Models
             }
             if (instancia != null)
             {
-                instancia.con.Close(); ;
+                instancia.con.Close();
             }
 
             instancia = new UserRepsitory(filename);

@@ -57,10 +57,9 @@ namespace appFenravexSealCheck.Views
                 Opacity = 0.75
             };
 
-            ZXingDefaultOverlay overlayCanner = overlay as ZXingDefaultOverlay;
             // The overlay's flash button only turns the light on. Failures, such as a device
             // without a flashlight, are shown in an alert instead of being thrown.
-            overlayCanner.FlashButtonClicked += async delegate (Button sender, EventArgs e)
+            overlay.FlashButtonClicked += async delegate (Button sender, EventArgs e)
             {
                 try
                 {
@@ -68,7 +67,7 @@ namespace appFenravexSealCheck.Views
                 }
                 catch (Exception ex)
                 {
-                    await DisplayAlert("Error Flash", ex.Message.ToString(), "Ok");
+                    await DisplayAlert("Error Flash", ex.Message, "Ok");
                 }
             };
 
@@ -79,8 +78,8 @@ namespace appFenravexSealCheck.Views
                 HasTorch = true,
             };
 
-            var toogleFlashLight = new ToolbarItem { Text = "Ingreso Manual" };
-            toogleFlashLight.Clicked += async (sender, e) =>
+            var ingresoManual = new ToolbarItem { Text = "Ingreso Manual" };
+            ingresoManual.Clicked += async (sender, e) =>
             {
                 // Scanning stops before the alert so that no result fires while the page is being
                 // closed.
@@ -101,7 +100,7 @@ namespace appFenravexSealCheck.Views
                 var toolbarBackButton = new ToolbarItem { IconImageSource = "FENRAVEX_1.jpeg" };
                 zxing.ToolbarItems.Add(toolbarBackButton);
             }
-            zxing.ToolbarItems.Add(toogleFlashLight);
+            zxing.ToolbarItems.Add(ingresoManual);
             txtCodigo.IsEnabled = true;
             // The scan callback may run off the UI thread, so scanning is stopped at once and all
             // page changes are marshalled to the main thread.
@@ -299,39 +298,39 @@ namespace appFenravexSealCheck.Views
         }
         private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
-            var sg = lblRutaImagen.Text;
+            var rutaFoto = lblRutaImagen.Text;
             // The label can hold the placeholder, an empty string or "..." when there is no real
             // photo, and only a real path opens the viewer.
-            if (!sg.ToString().Contains("ic_image") && sg.ToString() != "" && sg.ToString() != "...")
+            if (!rutaFoto.Contains("ic_image") && rutaFoto != "" && rutaFoto != "...")
             {
-                await Application.Current.MainPage.Navigation.PushModalAsync(new ViewFoto(actualUser,sg));
+                await Application.Current.MainPage.Navigation.PushModalAsync(new ViewFoto(actualUser,rutaFoto));
             }
 
         }
         private async void TapGestureRecognizer_Tapped_1(object sender, EventArgs e)
         {
-            var sg = fotoUno;
+            var rutaFoto = fotoUno;
             // A slot that was deleted or never filled holds null, which is why this check runs
             // before the Contains test.
-            if (!string.IsNullOrEmpty(sg) && !sg.ToString().Contains("ic_image") && sg.ToString() != "")
+            if (!string.IsNullOrEmpty(rutaFoto) && !rutaFoto.Contains("ic_image") && rutaFoto != "")
             {
-                await Application.Current.MainPage.Navigation.PushModalAsync(new ViewFoto(actualUser, sg));
+                await Application.Current.MainPage.Navigation.PushModalAsync(new ViewFoto(actualUser, rutaFoto));
             }
         }
         private async void TapGestureRecognizer_Tapped_2(object sender, EventArgs e)
         {
-            var sg = fotoDos;
-            if (!string.IsNullOrEmpty(sg) && !sg.ToString().Contains("ic_image") && sg.ToString() != "")
+            var rutaFoto = fotoDos;
+            if (!string.IsNullOrEmpty(rutaFoto) && !rutaFoto.Contains("ic_image") && rutaFoto != "")
             {
-                await Application.Current.MainPage.Navigation.PushModalAsync(new ViewFoto(actualUser, sg));
+                await Application.Current.MainPage.Navigation.PushModalAsync(new ViewFoto(actualUser, rutaFoto));
             }
         }
         private async void TapGestureRecognizer_Tapped_3(object sender, EventArgs e)
         {
-            var sg = fotoTres;
-            if (!string.IsNullOrEmpty(sg) && !sg.ToString().Contains("ic_image") && sg.ToString() != "")
+            var rutaFoto = fotoTres;
+            if (!string.IsNullOrEmpty(rutaFoto) && !rutaFoto.Contains("ic_image") && rutaFoto != "")
             {
-                await Application.Current.MainPage.Navigation.PushModalAsync(new ViewFoto(actualUser, sg));
+                await Application.Current.MainPage.Navigation.PushModalAsync(new ViewFoto(actualUser, rutaFoto));
             }
         }
 

@@ -214,7 +214,7 @@ namespace appFenravexSealCheck.Views
                         // A failed capture keeps its offline state and is picked up again on the
                         // next sync; only exceptions count as errors, so a non-"OK" reply without
                         // an exception counts in neither contOK nor contErr.
-                        Respuesta = "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente sincronizar luego!";
+                        Respuesta = "Problema de comunicación con el servidor [" + ex.Message + "]. Intente sincronizar luego!";
                         contErr += 1;
                     }
 
@@ -294,8 +294,7 @@ namespace appFenravexSealCheck.Views
             if (actualUser.IdRol != 2)
             {
                 var capt = (Capture)e.SelectedItem;
-                String Key = capt.ContainerNumber;
-                NroContenedor = Key;
+                NroContenedor = capt.ContainerNumber;
                 // Only captures currently expanded in their group offer to add seals to that
                 // container.
                 if (capt.IsVisible == 1)

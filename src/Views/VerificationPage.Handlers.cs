@@ -68,8 +68,7 @@ namespace appFenravexSealCheck.Views
               {
                 string url = Helpers.ServerSetting.Address("https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php");
                 HttpResponseMessage response = await client.PostAsync(url, formData);
-                string responseString = await response.Content.ReadAsStringAsync();
-                mensaje = responseString;
+                mensaje = await response.Content.ReadAsStringAsync();
 
                 // Only a close shows the reply. Other types send the record and ignore the
                 // response text.
@@ -104,7 +103,7 @@ namespace appFenravexSealCheck.Views
             }
             catch (Exception ex)
             {
-                await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar en unos segundos!", "Ok");
+                await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message + "]. Intente verificar en unos segundos!", "Ok");
             }
         }
 
@@ -641,9 +640,7 @@ namespace appFenravexSealCheck.Views
                         string url = Helpers.ServerSetting.Address("https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php");
                         HttpResponseMessage response = await client.PostAsync(url, formData);
 
-                        string responseString = await response.Content.ReadAsStringAsync();
-
-                        mensaje = responseString;
+                        mensaje = await response.Content.ReadAsStringAsync();
 
                         using (var dialog = UserDialogs.Instance.Progress(title: "Reportando...", null, null, true))
                         {
@@ -678,7 +675,7 @@ namespace appFenravexSealCheck.Views
                 catch (Exception ex)
                 {
                     UserDialogs.Instance.HideLoading();
-                    await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar en unos segundos!", "Ok");
+                    await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message + "]. Intente verificar en unos segundos!", "Ok");
                 }
             }
         }
@@ -717,8 +714,7 @@ namespace appFenravexSealCheck.Views
             });
 
 
-            var scanResult = await scanner.Scan();
-            result = scanResult;
+            result = await scanner.Scan();
 
             if (result != null)
             {

@@ -77,7 +77,7 @@ namespace appFenravexSealCheck.Views
         /// </summary>
         void DeviceDisplay_MainDisplayInfoChanged(object sender, DisplayInfoChangedEventArgs e)
         {
-            var width = e.DisplayInfo.Height;
+            var height = e.DisplayInfo.Height;
             var orientation = e.DisplayInfo.Orientation;
         }
 
@@ -123,11 +123,11 @@ namespace appFenravexSealCheck.Views
 
                 scanPage.ToolbarItems.Add(toggleFlashLight);
             }
-            ToolbarItem sn = new ToolbarItem
+            ToolbarItem ingresoManual = new ToolbarItem
             {
                 Text = "Ingreso Manual"
             };
-            sn.Clicked += async (sender, e) =>
+            ingresoManual.Clicked += async (sender, e) =>
             {
                 scanPage.IsScanning = false;
                 await DisplayAlert("Ingreso Manual", "Por favor ingrese el código manualmente", "Ok");
@@ -142,7 +142,7 @@ namespace appFenravexSealCheck.Views
                     Application.Current.MainPage.Navigation.PopModalAsync();
                 });
             };
-            scanPage.ToolbarItems.Add(sn);
+            scanPage.ToolbarItems.Add(ingresoManual);
             
             txtCodigo.IsEnabled = true;
 
@@ -213,7 +213,7 @@ namespace appFenravexSealCheck.Views
             };
 
             // The push is not awaited; the constructor-built handlers above drive everything else.
-            var navPage=Application.Current.MainPage.Navigation.PushModalAsync(NP, true); 
+            Application.Current.MainPage.Navigation.PushModalAsync(NP, true); 
         }
 
         async Task<bool> ConectadoAlServidor()
@@ -344,7 +344,6 @@ namespace appFenravexSealCheck.Views
                             item.FotoSello = "";
                             item.Location = myLocation;
                             item.DescLocation = descLocation;
-                            item.Fecha = new DateTime();
                             item.Fecha = DateTime.Now;
                             item.IdUser = actualUser.Id;
                             item.IdSupervisor = actualUser.Idsupervisor;
@@ -367,7 +366,6 @@ namespace appFenravexSealCheck.Views
                         item.Remarks = txtRemarks.Text;
                         item.Location = myLocation;
                         item.DescLocation = descLocation;
-                        item.Fecha = new DateTime();
                         item.Fecha = DateTime.Now;
                         item.IdUser = actualUser.Id;
                         item.IdSupervisor = actualUser.Idsupervisor;
@@ -485,7 +483,7 @@ namespace appFenravexSealCheck.Views
                     bytes= ms.ToArray();
                 }
                 File.WriteAllBytes(path, bytes);
-                fotoNovedad=(path);
+                fotoNovedad=path;
             }
             catch (Exception)
             {
@@ -556,8 +554,7 @@ namespace appFenravexSealCheck.Views
                     {
                         var requestUri = Helpers.ServerSetting.Address("https://www.sealcheck.example/SEALCHECK/api/CaptureAPI.php");
                         var response = await client.PostAsync(requestUri, content);
-                        var answer = await response.Content.ReadAsStringAsync();
-                        mensaje = answer;
+                        mensaje = await response.Content.ReadAsStringAsync();
                         if (tipo == "CLOSE")
                         {
                             lblRutaImagen.Text = mensaje;
@@ -593,7 +590,7 @@ namespace appFenravexSealCheck.Views
             }
             catch (Exception ex)
             {
-                await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message.ToString() + "]. Intente verificar en unos segundos!", "Ok");
+                await DisplayAlert("Fallo de comunicación", "Problema de comunicación con el servidor [" + ex.Message + "]. Intente verificar en unos segundos!", "Ok");
             }
         }
     }
